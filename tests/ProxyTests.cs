@@ -83,4 +83,17 @@ public class ProxyTests
         Assert.Equal(0, RunHost(folder, "Baraj").exitCode);
         Assert.True(File.GetLastWriteTime(proxy) > written.AddMinutes(1));
     }
+
+    [Theory]
+    [MemberData(nameof(Classes))]
+    public void Existing_proxy_is_loaded_when_the_template_is_absent(string name, string key)
+    {
+        string folder = NewHostFolder();
+        Assert.Equal(0, RunHost(folder, name).exitCode);
+        File.Delete(Path.Combine(folder, "ProxyDllTemplate.tpl"));
+
+        var (exitCode, output) = RunHost(folder, name);
+        Assert.True(exitCode == 0, output);
+        Assert.Equal(Entries(name, key), Lines(output));
+    }
 }

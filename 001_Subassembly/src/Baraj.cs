@@ -62,7 +62,6 @@ namespace Subassembly{
             else
             {
                 //No template files available, and use existing proxy file.
-                return;
             }
                 
             // Reaching this point with true means the proxy is missing or the template is newer

@@ -43,9 +43,7 @@ namespace Subassembly
                 }
                 else
                 {
-                    // With a proxy DLL present and no template, nothing is loaded, so the method
-                    // fields stay null and every public call throws NullReferenceException.
-                    return;
+                    // With a proxy DLL present and no template, the existing DLL is loaded as it is.
                 }
             }
             if ((regenerate == true))

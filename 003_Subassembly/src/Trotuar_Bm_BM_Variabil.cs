@@ -51,10 +51,8 @@ namespace Subassembly
             }
             else
             {
-                // When the proxy exists but the template is missing, the static constructor
-                // returns before InitializeMethods, so the method fields and the proxy instance
-                // stay null and every public call fails.
-                return;
+                // When the proxy exists but the template is missing, the existing proxy is loaded
+                // as it is.
             }
 
             if (regenerateProxyDllFlag)

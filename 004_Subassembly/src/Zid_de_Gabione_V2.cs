@@ -41,9 +41,7 @@ namespace Subassembly
                 }
                 else
                 {
-                    // With a DLL present but no template, nothing is loaded, so the static method
-                    // fields stay null and every public call throws.
-                    return;
+                    // With a DLL present but no template, the existing DLL is loaded as it is.
                 }
             }
             

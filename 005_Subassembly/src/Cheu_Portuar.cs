@@ -11,8 +11,7 @@ namespace Subassembly
 			_subassemblyProxy = null; _DrawMethod = null; _GetLogicalNamesMethod = null; _GetInputParametersMethod = null; _GetOutputParametersMethod = null; string assemblyLocation = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);string dllFile = System.IO.Path.Combine(assemblyLocation, "6653f4ef81044cb3b0158b23300252b4_Proxy.dll"); string toolAssemblyLocation = System.IO.Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath); bool compileNeeded = false;
 			string template = System.IO.Path.Combine(toolAssemblyLocation, "ProxyDllTemplate.tpl");
 			// Rebuild when the library is missing or older than the template. If the library
-			// exists but the template does not, return without loading anything, so every method
-			// field stays null.
+			// exists but the template does not, the existing library is loaded as it is.
 			if (!System.IO.File.Exists(dllFile))
 				compileNeeded = true;
 			else if (System.IO.File.Exists(template))
@@ -23,8 +22,6 @@ namespace Subassembly
 				if (currentDllFileTime < templateFileTime)
 					compileNeeded = true;			
 			}
-			else
-				return;
 			if (compileNeeded)
 			{
 				string templateContent = System.IO.File.ReadAllText(template);

@@ -81,10 +81,8 @@ namespace Subassembly
 
                 {
 
-                    // When the proxy DLL exists but the template is missing, the constructor
-                    // returns before InitializeMethods, so every MethodInfo and the proxy instance
-                    // stay null and each forwarding method then throws a NullReferenceException.
-                    return;
+                    // When the proxy DLL exists but the template is missing, the existing DLL is
+                    // loaded as it is.
 
                 }
 

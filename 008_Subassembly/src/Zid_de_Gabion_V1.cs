@@ -40,8 +40,8 @@ namespace Subassembly
                 needToRecompile = true;
             else
             {
-                // When the library exists but the template does not, the constructor returns
-                // before InitializeMethods, so every method field stays null.
+                // When the library exists but the template does not, the existing library is
+                // loaded as it is.
                 if (System.IO.File.Exists(proxyTemplatePath) == true)
                 {
                     DateTime dllFileLastWrittime = System.IO.File.GetLastWriteTime(assemblyDllPath);
@@ -55,7 +55,6 @@ namespace Subassembly
                 else
                 {
                     // Something wrong, the proxy template is not existed.
-                    return;
                 }
             }
 

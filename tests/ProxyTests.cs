@@ -96,4 +96,17 @@ public class ProxyTests
         Assert.True(exitCode == 0, output);
         Assert.Equal(Entries(name, key), Lines(output));
     }
+
+    [Theory]
+    [MemberData(nameof(Classes))]
+    public void Template_that_does_not_compile_is_refused_with_the_compiler_errors(string name, string key)
+    {
+        string folder = NewHostFolder();
+        File.WriteAllText(Path.Combine(folder, "ProxyDllTemplate.tpl"), "public class %SubassemblyClassName_Proxy% { int }");
+
+        var (exitCode, output) = RunHost(folder, name);
+        Assert.NotEqual(0, exitCode);
+        Assert.Matches(@"Failed to compile assembly from source!\s*.*error CS\d{4}", output);
+        Assert.False(File.Exists(Path.Combine(folder, key + "_Proxy.dll")));
+    }
 }

@@ -147,9 +147,8 @@ namespace Subassembly{
                 // Warnings alone never stop the build; only errors throw.
                 if (compilerResults.Errors.HasErrors)
                 {
-                    // Errors.ToString() gives the collection's type name, not the individual
-                    // compiler messages.
-                    throw new ApplicationException("Failed to compile assembly from source!" + compilerResults.Errors.ToString());
+                    // The message lists every compiler error, one to a line.
+                    throw new ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, System.Linq.Enumerable.Cast<CompilerError>(compilerResults.Errors)));
                 }
             }
         }

@@ -106,7 +106,8 @@ namespace Subassembly
                 if ((results.Errors.HasErrors == true))
                 {
                     throw new System.ApplicationException(("Failed to compile assembly from source!"
-                                    + results.Errors.ToString()));
+                                    + System.Environment.NewLine
+                                    + System.String.Join(System.Environment.NewLine, System.Linq.Enumerable.Cast<System.CodeDom.Compiler.CompilerError>(results.Errors))));
                 }
             }
         }

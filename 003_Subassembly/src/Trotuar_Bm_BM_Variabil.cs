@@ -134,7 +134,7 @@ namespace Subassembly
                     // This exception escapes the static constructor, so the CLR wraps it in
                     // TypeInitializationException and the type becomes unusable for the rest of
                     // the process.
-                    throw new System.ApplicationException("Failed to compile assembly from source!" + results.Errors.ToString());
+                    throw new System.ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + String.Join(Environment.NewLine, System.Linq.Enumerable.Cast<CompilerError>(results.Errors)));
                 }
             }
         }

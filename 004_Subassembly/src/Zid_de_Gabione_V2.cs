@@ -106,9 +106,9 @@ namespace Subassembly
                 
                 if(cr.Errors.HasErrors)
                 {
-                    // The message includes the compiler error collection so the build failure can
-                    // be diagnosed.
-                    throw new System.ApplicationException("Failed to compile assembly from source!" + cr.Errors.ToString());
+                    // The message lists every compiler error so the build failure can be
+                    // diagnosed.
+                    throw new System.ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, System.Linq.Enumerable.Cast<System.CodeDom.Compiler.CompilerError>(cr.Errors)));
                 }
             }
         }

@@ -76,7 +76,7 @@ namespace Subassembly
 				// Thrown from the static constructor, this surfaces on first use of the class as a
 				// TypeInitializationException.
 				if (compilerResults.Errors.HasErrors)
-					throw new ApplicationException("Failed to compile assembly from source!" + compilerResults.Errors.ToString());
+					throw new ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, System.Linq.Enumerable.Cast<System.CodeDom.Compiler.CompilerError>(compilerResults.Errors)));
 			}
 		}
 		

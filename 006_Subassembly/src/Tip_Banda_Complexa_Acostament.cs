@@ -107,7 +107,7 @@ namespace Subassembly
                 System.CodeDom.Compiler.CompilerResults cr = csharpCodeProvider.CompileAssemblyFromSource(cp, sourceCodes);
                 if (cr.Errors.HasErrors)
                 {
-                    throw new System.ApplicationException("Failed to compile assembly from source!"+cr.Errors.ToString());
+                    throw new System.ApplicationException("Failed to compile assembly from source!"+Environment.NewLine+string.Join(Environment.NewLine, System.Linq.Enumerable.Cast<System.CodeDom.Compiler.CompilerError>(cr.Errors)));
                 }
             }
         }

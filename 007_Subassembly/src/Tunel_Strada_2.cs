@@ -193,7 +193,7 @@ namespace Subassembly
                 {
 
                     // Errors are only thrown when at least one is an error and not a warning.
-                    throw new ApplicationException("Failed to compile assembly from source!" + res.Errors.ToString());
+                    throw new ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + String.Join(Environment.NewLine, res.Errors.Cast<CompilerError>()));
 
                 }
 

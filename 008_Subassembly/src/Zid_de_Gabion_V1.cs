@@ -125,7 +125,7 @@ namespace Subassembly
                 if (crResults.Errors.HasErrors == true)
                 {
                     // Compile Error
-                    throw new ApplicationException("Failed to compile assembly from source!" + crResults.Errors.ToString());
+                    throw new ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, crResults.Errors.Cast<CompilerError>()));
                 }
             }
         }

@@ -49,11 +49,11 @@ namespace Subassembly{
             }
             else if (System.IO.File.Exists(proxyTemplateFile))
             {
-                System.DateTime ProxyDLLFileDT = System.IO.File.GetLastWriteTime(proxyDLLFile);
+                System.DateTime proxyDLLFileDT = System.IO.File.GetLastWriteTime(proxyDLLFile);
                 System.DateTime proxyTemplateFileDT = System.IO.File.GetLastWriteTime(proxyTemplateFile);
                 // Rebuild only when the template was written strictly later than the proxy. Equal
                 // timestamps keep the existing proxy.
-                if (ProxyDLLFileDT < proxyTemplateFileDT)
+                if (proxyDLLFileDT < proxyTemplateFileDT)
                 //recompile from newer template source files.
                 {
                     needRecompileProxyFile = true;

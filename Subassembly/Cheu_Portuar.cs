@@ -27,8 +27,8 @@ namespace Subassembly
 				string templateContent = System.IO.File.ReadAllText(template);
 				// Fill the template placeholders with this class name, the layout file name and
 				// the version string.
-				string code1 = templateContent.Replace("%SubassemblyClassName_Proxy%", "Cheu_Portuar");
-				code1 = code1.Replace("%XamlFileName_Proxy%", "6653f4ef81044cb3b0158b23300252b4");code1 = code1.Replace("%Version_Proxy%", "13.4.38.0");
+				string proxyCodes = templateContent.Replace("%SubassemblyClassName_Proxy%", "Cheu_Portuar");
+				proxyCodes = proxyCodes.Replace("%XamlFileName_Proxy%", "6653f4ef81044cb3b0158b23300252b4");proxyCodes = proxyCodes.Replace("%Version_Proxy%", "13.4.38.0");
 				string to_ref0 = "System.Windows.Forms.dll";
 				string to_ref1 = "Microsoft.CSharp.dll";
 				string to_ref2 = "System.dll";
@@ -36,7 +36,7 @@ namespace Subassembly
 				// Remove the old library before compiling so its path is written afresh.
 				if (System.IO.File.Exists(dllFile))
 					System.IO.File.Delete(dllFile);
-				CompileCodes(code1, referenced_assemblies ,dllFile);
+				CompileCodes(proxyCodes, referenced_assemblies ,dllFile);
 			}
 			// Runs after the rebuild branch, so a freshly compiled library is the one loaded.
 			InitializeMethods(dllFile);

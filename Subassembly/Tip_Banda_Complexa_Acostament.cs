@@ -20,9 +20,9 @@ namespace Subassembly
             string dllFile = System.IO.Path.Combine(assemblyFolderPath, "bb0a3179e6124fecac693bd1421316b8" + "_Proxy.dll");
 
             //Get the folder path of the current application
-            string applicationExePath = System.IO.Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
+            string applicationFolderPath = System.IO.Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
             //The corresponding path to its source file
-            string sourceFile = System.IO.Path.Combine(applicationExePath, "ProxyDllTemplate.tpl");
+            string sourceFile = System.IO.Path.Combine(applicationFolderPath, "ProxyDllTemplate.tpl");
 
             //If the compiled dll does not exists, then it needs to be compiled later.
             bool needToCompile = false;
@@ -81,12 +81,12 @@ namespace Subassembly
                 System.Reflection.Assembly assembly = System.Reflection.Assembly.LoadFrom(dllFile);
                 // The type name is fixed and must match the class the template declares after
                 // substitution; the true argument makes a mismatch throw.
-                var subacType = assembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime.Tip_Banda_Complexa_Acostament", true);
-                _DrawMethod = subacType.GetMethod("Draw");
-                _GetLogicalNamesMethod = subacType.GetMethod("GetLogicalNames");
-                _GetInputParametersMethod = subacType.GetMethod("GetInputParameters");
-                _GetOutputParametersMethod = subacType.GetMethod("GetOutputParameters");
-                _subassemblyProxy = Activator.CreateInstance(subacType);
+                var proxyType = assembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime.Tip_Banda_Complexa_Acostament", true);
+                _DrawMethod = proxyType.GetMethod("Draw");
+                _GetLogicalNamesMethod = proxyType.GetMethod("GetLogicalNames");
+                _GetInputParametersMethod = proxyType.GetMethod("GetInputParameters");
+                _GetOutputParametersMethod = proxyType.GetMethod("GetOutputParameters");
+                _subassemblyProxy = Activator.CreateInstance(proxyType);
             }
             catch(Exception)
             {

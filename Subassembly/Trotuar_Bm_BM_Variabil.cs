@@ -58,15 +58,15 @@ namespace Subassembly
             if (regenerateProxyDllFlag)
             {
                 //replace the codes needed to be hard coded
-                String Temp = File.ReadAllText(templateFilePath);
+                String templateCodes = File.ReadAllText(templateFilePath);
                 // These placeholders must match the template text exactly. A placeholder that is
                 // not found is left in the source unchanged.
-                String Modified = Temp.Replace("%SubassemblyClassName_Proxy%", "Trotuar_Bm_BM_Variabil");
-                Modified = Modified.Replace("%XamlFileName_Proxy%", "938d38121974494792dbe16df58abf22");
-                Modified = Modified.Replace("%Version_Proxy%", "13.4.38.0");
+                String modifiedCodes = templateCodes.Replace("%SubassemblyClassName_Proxy%", "Trotuar_Bm_BM_Variabil");
+                modifiedCodes = modifiedCodes.Replace("%XamlFileName_Proxy%", "938d38121974494792dbe16df58abf22");
+                modifiedCodes = modifiedCodes.Replace("%Version_Proxy%", "13.4.38.0");
 
                 //the referenced dlls of the exported proxy dll
-                var dllReferencedFullPaths = new string[] { 
+                var dllReferencedFileNames = new string[] { 
                     "System.Windows.Forms.dll",
                     "Microsoft.CSharp.dll",
                     "System.dll"
@@ -81,7 +81,7 @@ namespace Subassembly
                 }
 
                 //compile the code
-                CompileCodes(Modified, dllReferencedFullPaths, outputAssemblyFilePath);
+                CompileCodes(modifiedCodes, dllReferencedFileNames, outputAssemblyFilePath);
             }
 
             InitializeMethods(outputAssemblyFilePath);

@@ -147,10 +147,10 @@ namespace Subassembly
             try
             {
 
-                Assembly desDLL = Assembly.LoadFrom(dllFile);
+                Assembly proxyDLL = Assembly.LoadFrom(dllFile);
                 // The true argument makes a missing type throw here, which the catch then swallows
                 // instead of leaving proxyType null.
-                Type proxyType = desDLL.GetType("Autodesk.SubassemblyComposer.CivilRuntime.Tunel_Strada_2", true);
+                Type proxyType = proxyDLL.GetType("Autodesk.SubassemblyComposer.CivilRuntime.Tunel_Strada_2", true);
 
                 _DrawMethod = proxyType.GetMethod("Draw");
                 _GetLogicalNamesMethod = proxyType.GetMethod("GetLogicalNames");

@@ -44,12 +44,12 @@ namespace Subassembly
                 // loaded as it is.
                 if (System.IO.File.Exists(proxyTemplatePath) == true)
                 {
-                    DateTime dllFileLastWrittime = System.IO.File.GetLastWriteTime(assemblyDllPath);
-                    DateTime proxyTemplateFileLastWrittime = System.IO.File.GetLastWriteTime(proxyTemplatePath);
+                    DateTime dllFileLastWriteTime = System.IO.File.GetLastWriteTime(assemblyDllPath);
+                    DateTime proxyTemplateFileLastWriteTime = System.IO.File.GetLastWriteTime(proxyTemplatePath);
 
                     // Rebuilds only when the template is strictly newer. Equal timestamps keep the
                     // existing library.
-                    if (dllFileLastWrittime < proxyTemplateFileLastWrittime)
+                    if (dllFileLastWriteTime < proxyTemplateFileLastWriteTime)
                         needToRecompile = true;
                 }
                 else

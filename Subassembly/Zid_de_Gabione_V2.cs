@@ -32,12 +32,12 @@ namespace Subassembly
             {
                 if(File.Exists(templateFile))
                 {
-                    DateTime dllCreateTime = File.GetLastWriteTime(dllFile);
-                    DateTime templateCreateTime = File.GetLastWriteTime(templateFile);
+                    DateTime dllWriteTime = File.GetLastWriteTime(dllFile);
+                    DateTime templateWriteTime = File.GetLastWriteTime(templateFile);
                     
                     // A rebuild happens only when the template was written after the DLL; equal
                     // timestamps keep the existing DLL.
-                    needCreateProxySA = (dllCreateTime < templateCreateTime);
+                    needCreateProxySA = (dllWriteTime < templateWriteTime);
                 }
                 else
                 {
@@ -100,9 +100,9 @@ namespace Subassembly
             System.CodeDom.Compiler.CompilerParameters objCompilerParameters = new System.CodeDom.Compiler.CompilerParameters(assembliesReferenced, outputDLLPath, true);
             objCompilerParameters.GenerateExecutable = false;
             
-            using (Microsoft.CSharp.CSharpCodeProvider objICodeCompiler = new Microsoft.CSharp.CSharpCodeProvider())
+            using (Microsoft.CSharp.CSharpCodeProvider objCodeProvider = new Microsoft.CSharp.CSharpCodeProvider())
             {
-                System.CodeDom.Compiler.CompilerResults cr = objICodeCompiler.CompileAssemblyFromSource(objCompilerParameters, sourceCodes);
+                System.CodeDom.Compiler.CompilerResults cr = objCodeProvider.CompileAssemblyFromSource(objCompilerParameters, sourceCodes);
                 
                 if(cr.Errors.HasErrors)
                 {

@@ -77,11 +77,7 @@ namespace Subassembly{
                 proxyCodes = proxyCodes.Replace("%Version_Proxy%", "13.4.38.0");
                 
                 //assemblies referenced by current subassembly.
-		   string assem1 = "System.Windows.Forms.dll";
-		   string assem2 = "Microsoft.CSharp.dll";
-		   string assem3 = "System.dll";
-
-                string[] allAssemblies = { assem1, assem2, assem3 };
+                string[] allAssemblies = { "System.Windows.Forms.dll", "Microsoft.CSharp.dll", "System.dll" };
                 //Delete so that we don't ever end up loading it accidentally.
                 if (System.IO.File.Exists(proxyDLLFile))
                     System.IO.File.Delete(proxyDLLFile);

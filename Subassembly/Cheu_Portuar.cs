@@ -29,10 +29,7 @@ namespace Subassembly
 				// the version string.
 				string proxyCodes = templateContent.Replace("%SubassemblyClassName_Proxy%", "Cheu_Portuar");
 				proxyCodes = proxyCodes.Replace("%XamlFileName_Proxy%", "6653f4ef81044cb3b0158b23300252b4");proxyCodes = proxyCodes.Replace("%Version_Proxy%", "13.4.38.0");
-				string to_ref0 = "System.Windows.Forms.dll";
-				string to_ref1 = "Microsoft.CSharp.dll";
-				string to_ref2 = "System.dll";
-				string[] referenced_assemblies = new string[] {to_ref0,to_ref1,to_ref2};
+				string[] referenced_assemblies = new string[] {"System.Windows.Forms.dll","Microsoft.CSharp.dll","System.dll"};
 				// Remove the old library before compiling so its path is written afresh.
 				if (System.IO.File.Exists(dllFile))
 					System.IO.File.Delete(dllFile);

@@ -104,20 +104,14 @@ namespace Subassembly
 
                 String proxyDllTplFileString = File.ReadAllText(proxyDllTplFilePath);
 
-                String proxyClassFullName = "Tunel_Strada_2";
-                                  
                 // The proxy class name, file key and version are written into the template text
                 // before compiling.
-                String sourceCodesReplaced = proxyDllTplFileString.Replace("%SubassemblyClassName_Proxy%", proxyClassFullName);
+                String sourceCodesReplaced = proxyDllTplFileString.Replace("%SubassemblyClassName_Proxy%", "Tunel_Strada_2");
 
                 sourceCodesReplaced = sourceCodesReplaced.Replace("%XamlFileName_Proxy%", "3316b45d7efc41298f7385bd84b41af2");
                 sourceCodesReplaced = sourceCodesReplaced.Replace("%Version_Proxy%", "13.4.38.0");
 
-                String dllFile1 = "System.Windows.Forms.dll";
-                String dllFile2 = "Microsoft.CSharp.dll";                    
-                String dllFile3 = "System.dll";
-                   
-                String[] assembliesReferenced = new String[] {dllFile1, dllFile2, dllFile3 };
+                String[] assembliesReferenced = new String[] { "System.Windows.Forms.dll", "Microsoft.CSharp.dll", "System.dll" };
 
                 // The old DLL is removed before compiling, so if compilation fails no stale proxy
                 // remains on disk.

@@ -54,13 +54,10 @@ namespace Subassembly
                 string sourceCodes = sourceCodeTemplate.Replace("%SubassemblyClassName_Proxy%", "Zid_Sprijin_Umplutura");
                 sourceCodes = sourceCodes.Replace("%XamlFileName_Proxy%", "758aa97846bb4a419b025a10f70eabb1");
                 sourceCodes = sourceCodes.Replace("%Version_Proxy%", "13.4.38.0");
-                string assemblyFileName_CommandsFrameworkDotNetAssembly1 = "System.Windows.Forms.dll";
-                string assemblyFileName_CommandsFrameworkDotNetAssembly2 = "Microsoft.CSharp.dll";
-                string assemblyFileName_CommandsFrameworkDotNetAssembly3 = "System.dll";
                 string[] assembliesReferenced = new string[] {
-                        assemblyFileName_CommandsFrameworkDotNetAssembly1,
-                        assemblyFileName_CommandsFrameworkDotNetAssembly2,
-                        assemblyFileName_CommandsFrameworkDotNetAssembly3};
+                        "System.Windows.Forms.dll",
+                        "Microsoft.CSharp.dll",
+                        "System.dll"};
                 // The old DLL is removed before compiling so a failed build leaves no stale proxy
                 // behind.
                 if (((System.IO.File.Exists(dllFile) == true)))

@@ -69,11 +69,7 @@ namespace Subassembly
                 compileCode = compileCode.Replace("%Version_Proxy%", "13.4.38.0");
 
                 // Generate assemblies references
-                string systemWindowsFormsDll = "System.Windows.Forms.dll";
-                string mscorlibDll = "Microsoft.CSharp.dll";
-                string systemDll = "System.dll";
-
-                string[] assembliesReferenced = new string[] { systemWindowsFormsDll, mscorlibDll, systemDll };
+                string[] assembliesReferenced = new string[] { "System.Windows.Forms.dll", "Microsoft.CSharp.dll", "System.dll" };
 
                 // Clears the old output so the compiler writes a new file at the same path.
                 if (System.IO.File.Exists(assemblyDllPath) == true)
